@@ -169,7 +169,7 @@ namespace PelbeTix
 
                     if (!Directory.Exists(strDir))
                         Directory.CreateDirectory(strDir);
-                    string strNewPath = strDir + "\\" + objFile.Name;
+                    string strNewPath = Path.Combine(strDir, objFile.Name);
                     // File.Delete does nothing when the target is missing, and MoveTo fails when
                     // it exists, so deleting first lets a file with the same name replace an
                     // earlier archive copy.

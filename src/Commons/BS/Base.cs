@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Excel;
 using PelbeTix.Commons.Message;
 
 namespace PelbeTix.Commons.BS

@@ -579,6 +579,8 @@ namespace PelbeTix.CynoNor.Deposit.BO
                 // Keep that order if fields are moved.
                 localJson += "\t\"openingHours\" : \"" + OpeningHours.Replace("\"", "").Replace("\n", "") + "\"";
             }
+            // Without openingHours, the trailing ",\n" of the last field is dropped instead.
+            else localJson = localJson.Substring(0, localJson.Length - 2);
             //externalNumbers = [{"source" : "toto","number" : "titi"},{"source": "tutu","number" : "tata"}]
             if (!String.IsNullOrEmpty(ExternalNumbers) | oHeader.Contains("EXTERNALNUMBERS")) {
                 if (ExternalNumbers == null) { ExternalNumbers = ""; }

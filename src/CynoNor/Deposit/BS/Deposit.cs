@@ -92,7 +92,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
         public string getLastSenderEmail()
         {
             TrackOnLine oTrackOnLine = new TrackOnLine();
-            Location oLocation = oTrackOnLine.getLocationByNumber(_sSenderNumber);
+            BO.Location oLocation = oTrackOnLine.getLocationByNumber(_sSenderNumber);
             if (oLocation != null && !String.IsNullOrEmpty(oLocation.Number))
                 return oLocation.EmailAddress;
             return null;
@@ -101,7 +101,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
         public string getDepotNameFromTrackOnLineNr(string sDepotNr)
         {
             TrackOnLine oTrackOnLine = new TrackOnLine();
-            Location oLocation = oTrackOnLine.getLocationByNumber(sDepotNr);
+            BO.Location oLocation = oTrackOnLine.getLocationByNumber(sDepotNr);
             if (oLocation != null && !String.IsNullOrEmpty(oLocation.Number))
                 return oLocation.Name;
             return "";

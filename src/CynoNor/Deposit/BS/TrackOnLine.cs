@@ -329,6 +329,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
             }
 
             HttpStatusCode lnStatus = loResponse.StatusCode;
+            loResponse.Close();
             // Only 200 counts as on-line. Other success codes, such as 204, return false.
             if (lnStatus == HttpStatusCode.OK) {
 
@@ -344,11 +345,11 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
         
         // Retourne le detail d'une location à partir de son numéro sous forme d'objet
-        public Location getLocationByNumber(String pNumber) {
+        public BO.Location getLocationByNumber(String pNumber) {
 
             // The local cache is checked first, so a cached number never causes a network call.
             // The second argument is passed as an empty string.
-            Location oLoc = Variables.getSingleton().getLocation(pNumber, "");
+            BO.Location oLoc = Variables.getSingleton().getLocation(pNumber, "");
             // Only a non-null cache hit short-circuits. Whatever the cache returns for a number
             // stored as not found decides whether the service is asked again.
             if (oLoc != null) return oLoc;
@@ -384,10 +385,11 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
                 StreamReader loStreamRead = new StreamReader(loResponse.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
+                loResponse.Close();
 
                 // The parsed location, not pNumber, supplies the cache key. If the service returns
                 // a different Number, the cache entry is stored under that value.
-                oLoc = Location.parseJson(lcData);
+                oLoc = BO.Location.parseJson(lcData);
 
                 // Sauvegarde en cache
                 Variables.getSingleton().saveLocation(oLoc.Number, oLoc.ExternalNumbers, true, oLoc.Name, oLoc.EmailAddress);
@@ -421,7 +423,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
         } // Retourne le detail d'une location à partir de son numéro
 
         // Recherche d'une location par numéro externe : retourne toujours null
-        public Location getLocationByExternalNumber(String pNumber) {
+        public BO.Location getLocationByExternalNumber(String pNumber) {
             // This always returns null without any lookup, so callers must treat every external
             // number as unknown.
             return null;
@@ -502,6 +504,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
                 StreamReader loStreamRead = new StreamReader(loResponse.GetResponseStream());
                 String batchGUID = loStreamRead.ReadToEnd();
+                loResponse.Close();
                 // The 200 body is the batch GUID as a JSON string. The quotes and surrounding
                 // whitespace are stripped, so "\"abc-123\"\n" becomes "abc-123".
                 String _batchGUID = batchGUID.Replace("\"", "").Trim();
@@ -579,6 +582,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
                 StreamReader loStreamRead = new StreamReader(loResponse.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
+                loResponse.Close();
 
                 // A 200 response carries the final batch result, and its NotFinished value comes
                 // from the parsed JSON.
@@ -613,7 +617,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
         } // Retourne le detail d'une description de postTransactions
 
         // Poste des locations vers Cynonor. Attention oHeader doit correspondre, dans le meme ordre, aux colonnes de locations (!! pas TriggerDefinitionValue) dans cynonor
-        public ResultBatch postLocations(List<Location> oList, List<String> oHeader) {
+        public ResultBatch postLocations(List<BO.Location> oList, List<String> oHeader) {
 
             // Stays null unless a 200 is received and the result fetch succeeds.
             ResultBatch ob = null;
@@ -628,7 +632,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
             String body = "";
             // The same array building as for transactions. Each location is serialized against
             // oHeader, so the header list is passed unchanged to every item.
-            foreach (Location o in oList) {
+            foreach (BO.Location o in oList) {
                 if (!String.IsNullOrEmpty(body)) body += ",\n";
                 body += o.toJson(oHeader);
             }
@@ -679,6 +683,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
                 StreamReader loStreamRead = new StreamReader(loResponse.GetResponseStream());
                 String batchGUID = loStreamRead.ReadToEnd();
+                loResponse.Close();
                 // Quotes and whitespace are stripped from the JSON-string body to get the bare
                 // batch GUID used in the result URL.
                 String _batchGUID = batchGUID.Replace("\"", "").Trim();
@@ -752,6 +757,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
                 StreamReader loStreamRead = new StreamReader(loResponse.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
+                loResponse.Close();
 
                 return ResultBatch.parseJson(lcData);
 
