@@ -15,8 +15,8 @@ namespace HttpTraceLinkApplication.Tests
 
         private string prepareBatch()
         {
-            _oVariables._Batch_ImportPath = Path.Combine(_sDir, "import");
-            _oVariables._Batch_ArchivePath = Path.Combine(_sDir, "archive", "<senderid>");
+            _oVariables._Batch_ImportPath = "import";
+            _oVariables._Batch_ArchivePath = "archive/<senderid>";
             writeFile("import/good.csv", cDepositHeader,
                 "1001;2001;BL-1;01/12/2026;RCC;10",
                 "1001;2001;BL-1;01/12/2026;MNT;20",
@@ -52,8 +52,8 @@ namespace HttpTraceLinkApplication.Tests
             }
 
             Assert.Empty(Directory.GetFiles(sImport));
-            Assert.True(File.Exists(Path.Combine(_sDir, "archive", "1001", "good.csv")));
-            string[] aArchived = Directory.GetFiles(Path.Combine(_sDir, "archive"), "*", SearchOption.AllDirectories);
+            Assert.True(File.Exists("archive/1001/good.csv"));
+            string[] aArchived = Directory.GetFiles("archive", "*", SearchOption.AllDirectories);
             Assert.Equal(new[] { "good.csv", "notes.dat", "refused.csv" }, aArchived.Select(Path.GetFileName).OrderBy(s => s));
             Assert.DoesNotContain(aArchived, s => s.Contains("<senderid>"));
         }
@@ -69,7 +69,7 @@ namespace HttpTraceLinkApplication.Tests
 
             Assert.Empty(_oServer.Transactions);
             Assert.Equal(3, Directory.GetFiles(sImport).Length);
-            Assert.False(Directory.Exists(Path.Combine(_sDir, "archive")));
+            Assert.False(Directory.Exists("archive"));
         }
 
         [Fact]

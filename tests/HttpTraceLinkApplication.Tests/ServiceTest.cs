@@ -15,13 +15,14 @@ namespace HttpTraceLinkApplication.Tests
 {
     /// <summary>
     /// Each test gets the settings read anew from App.config, the service stand-in started on a
-    /// free port with Webservice_Url pointing at it, and a working folder.
+    /// free port with Webservice_Url pointing at it, and a working folder as current folder.
     /// </summary>
     public abstract class ServiceTest : IDisposable
     {
         protected readonly TrackOnLineServer _oServer;
         protected readonly Variables _oVariables;
         protected readonly string _sDir;
+        private readonly string _sCurrentDirectory = Environment.CurrentDirectory;
 
         protected ServiceTest()
         {
@@ -33,11 +34,13 @@ namespace HttpTraceLinkApplication.Tests
             _oVariables._Webservice_Url = "http://127.0.0.1:" + iPort + "/api/v1";
             _sDir = Path.Combine(Path.GetTempPath(), "httptracelink-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(_sDir);
+            Environment.CurrentDirectory = _sDir;
         }
 
         public void Dispose()
         {
             _oServer.Stop();
+            Environment.CurrentDirectory = _sCurrentDirectory;
             Directory.Delete(_sDir, true);
         }
 
