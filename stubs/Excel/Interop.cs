@@ -52,7 +52,7 @@ namespace My.Excel9.Interop
     {
         private readonly Sheets _oSheets;
 
-        public Workbook(Sheets oSheets)
+        internal Workbook(Sheets oSheets)
         {
             _oSheets = oSheets;
         }
@@ -83,7 +83,7 @@ namespace My.Excel9.Interop
         /// <summary>
         /// Rows read from the file, by their 0-based index.
         /// </summary>
-        public readonly Dictionary<int, object[]> Rows = new Dictionary<int, object[]>();
+        internal readonly Dictionary<int, object[]> Rows = new Dictionary<int, object[]>();
 
         /// <summary>
         /// Cell1 is a cell such as "F2" or a block such as "A9:BZ9"; Cell2 is not used.
@@ -100,7 +100,7 @@ namespace My.Excel9.Interop
         /// <summary>
         /// The value of a cell, by 1-based row and column, or null when the cell is empty.
         /// </summary>
-        public object getValue(int iRow, int iColumn)
+        internal object getValue(int iRow, int iColumn)
         {
             object[] aRow;
             if (!Rows.TryGetValue(iRow - 1, out aRow) || iColumn > aRow.Length) return null;
@@ -122,7 +122,7 @@ namespace My.Excel9.Interop
         private readonly Worksheet _oSheet;
         private readonly int _iFirstRow, _iFirstColumn, _iLastRow, _iLastColumn;
 
-        public Range(Worksheet oSheet, int iFirstRow, int iFirstColumn, int iLastRow, int iLastColumn)
+        internal Range(Worksheet oSheet, int iFirstRow, int iFirstColumn, int iLastRow, int iLastColumn)
         {
             _oSheet = oSheet;
             _iFirstRow = iFirstRow;
