@@ -26,7 +26,40 @@ namespace HttpTraceLinkApplication.Tests
             return new KeyValuePair<string, string>(sField, sMessage);
         }
 
-        #region BaseWithProperties.load
+        #region Base, BaseWithProperties.load
+        /// <summary>
+        /// A small entity of the Commons, read and written through its fields.
+        /// </summary>
+        private class Crate : PelbeTix.Commons.BO.Base
+        {
+            public string Name;
+            public int Qty;
+            public DateTime Date;
+        }
+
+        [Fact]
+        public void Xml_reads_back_what_toXml_writes_and_reports_an_element_that_names_no_field()
+        {
+            Crate oCrate = new Crate { Name = "Caisse <bleue> & co", Qty = 12, Date = new DateTime(2026, 12, 13) };
+            Crate oRead = new Crate();
+            oRead.loadXml(oCrate.toXml());
+            Assert.Empty(oRead.ErrorList);
+            Assert.Equal(oCrate.Name, oRead.Name);
+            Assert.Equal(oCrate.Qty, oRead.Qty);
+            Assert.Equal(oCrate.Date, oRead.Date);
+
+            System.Xml.XmlDocument oDocument = new System.Xml.XmlDocument();
+            oDocument.LoadXml("<LOCATION><Name><![CDATA[Dépôt <A> & co]]></Name></LOCATION>");
+            BO.Location oLocation = new BO.Location();
+            oLocation.load(oDocument.DocumentElement);
+            Assert.Equal("Dépôt <A> & co", oLocation.Name);
+
+            Crate oUnknown = new Crate();
+            oUnknown.loadXml("<CRATE><Name>Caisse</Name><Colour>bleue</Colour></CRATE>");
+            Assert.Equal("Caisse", oUnknown.Name);
+            Assert.Contains(error("Colour", "Champ Colour absent, non traité !"), oUnknown.ErrorList);
+        }
+
         [Fact]
         public void Load_reads_decimals_with_either_separator_and_an_enum_by_name_in_any_case()
         {

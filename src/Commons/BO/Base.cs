@@ -317,9 +317,9 @@ namespace PelbeTix.Commons.BO
                     }
                     else
                     {
-                        // InnerXml is the raw inner markup of the node, and for strings it is
-                        // stored untrimmed.
-                        string sValue = node.InnerXml;
+                        // InnerText is the node's text, CDATA markup removed, and for strings it
+                        // is stored untrimmed.
+                        string sValue = node.InnerText;
                         if (sValue.Length > 0)
                         {
                             if (oFieldInfo.FieldType == typeof(DateTime))

@@ -328,8 +328,8 @@ namespace PelbeTix.Commons.BO
                     }
                     else
                     {
-                        // InnerXml is the raw inner markup, stored untrimmed for strings.
-                        string sValue = node.InnerXml;
+                        // InnerText is the node's text, CDATA markup removed, stored untrimmed for strings.
+                        string sValue = node.InnerText;
                         if (sValue.Length > 0)
                         {
                             if (oPropertyInfo.PropertyType == typeof(DateTime))
