@@ -26,7 +26,7 @@ namespace HttpTraceLinkApplication.Tests
             return new KeyValuePair<string, string>(sField, sMessage);
         }
 
-        #region Base, BaseWithProperties.load
+        #region Base, BaseWithProperties
         /// <summary>
         /// A small entity of the Commons, read and written through its fields.
         /// </summary>
@@ -37,8 +37,23 @@ namespace HttpTraceLinkApplication.Tests
             public DateTime Date;
         }
 
+        /// <summary>
+        /// Entities that hold a Crate: one through a field, the other through its properties.
+        /// </summary>
+        private class Stack : PelbeTix.Commons.BO.Base
+        {
+            public int Height;
+            public Crate Crate;
+        }
+
+        private class Pallet : PelbeTix.Commons.BO.BaseWithProperties
+        {
+            public Crate Crate { get; set; }
+            public List<Crate> Crates { get; set; }
+        }
+
         [Fact]
-        public void Xml_reads_back_what_toXml_writes_and_reports_an_element_that_names_no_field()
+        public void Xml_reads_back_what_toXml_writes_nested_entities_included_and_reports_an_element_that_names_no_field()
         {
             Crate oCrate = new Crate { Name = "Caisse <bleue> & co", Qty = 12, Date = new DateTime(2026, 12, 13) };
             Crate oRead = new Crate();
@@ -58,6 +73,33 @@ namespace HttpTraceLinkApplication.Tests
             oUnknown.loadXml("<CRATE><Name>Caisse</Name><Colour>bleue</Colour></CRATE>");
             Assert.Equal("Caisse", oUnknown.Name);
             Assert.Contains(error("Colour", "Champ Colour absent, non traité !"), oUnknown.ErrorList);
+
+            // A nested entity reads back, and an earlier error stays reported.
+            Stack oStack = new Stack { Crate = new Crate() };
+            oDocument.LoadXml("<STACK><Height>haut</Height><CRATE><Name>Haut</Name></CRATE></STACK>");
+            Assert.False(oStack.load(oDocument.DocumentElement));
+            Assert.Equal("Haut", oStack.Crate.Name);
+
+            Pallet oPallet = new Pallet { Crate = new Crate() };
+            oDocument.LoadXml("<PALLET><Colour>bleue</Colour><CRATE><Name>Haut</Name></CRATE></PALLET>");
+            Assert.False(oPallet.load(oDocument.DocumentElement));
+            Assert.Equal("Haut", oPallet.Crate.Name);
+
+            // Nested entities and lists of them are written, the parse messages are not.
+            oPallet.Crates = new List<Crate> { new Crate { Name = "Bas" } };
+            string sXml = oPallet.toXml();
+            Assert.Contains("<Name><![CDATA[Haut]]></Name>", sXml);
+            Assert.Contains("<Name><![CDATA[Bas]]></Name>", sXml);
+            Assert.DoesNotContain("Colour", sXml);
+        }
+
+        [Fact]
+        public void IsEmpty_looks_at_the_data_and_not_at_the_parse_messages()
+        {
+            Assert.True(new Stack().isEmpty());
+            Assert.False(new Stack { Height = 2 }.isEmpty());
+            Assert.True(new Pallet().isEmpty());
+            Assert.False(new Pallet { Crate = new Crate() }.isEmpty());
         }
 
         [Fact]

@@ -79,11 +79,11 @@ namespace PelbeTix.Commons.BO
         {
             bool boRetour = true;
             Type objectType = this.GetType();
-            foreach (PropertyInfo info in objectType.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+            foreach (FieldInfo info in objectType.GetFields(BindingFlags.Public | BindingFlags.Instance))
             {
-                string sPropertyName = info.Name;
-                PropertyInfo oPropertyInfo = objectType.GetProperty(sPropertyName);
-                object oValue = oPropertyInfo.GetValue(this, null);
+                string sFieldName = info.Name;
+                FieldInfo oFieldInfo = objectType.GetField(sFieldName);
+                object oValue = oFieldInfo.GetValue(this);
                 if(oValue != null)
                 {
                     string sValue = oValue.ToString().Trim();
@@ -171,8 +171,9 @@ namespace PelbeTix.Commons.BO
                         if (!string.IsNullOrEmpty(sString))
                         {
                             sXmlString.Append("<").Append(sFieldName).Append(">");
-                            // CDATA lets the text hold < and & without escaping.
-                            sXmlString.Append("<![CDATA[").Append(sString).Append("]]>");
+                            // CDATA lets the text hold < and & without escaping; a "]]>" in the
+                            // text is split over two sections.
+                            sXmlString.Append("<![CDATA[").Append(sString.Replace("]]>", "]]]]><![CDATA[>")).Append("]]>");
                             sXmlString.Append("</").Append(sFieldName).AppendLine(">");
                         }
                     }
@@ -377,7 +378,7 @@ namespace PelbeTix.Commons.BO
                             {
                                 object[] oParam = new object[1];
                                 oParam.SetValue(node, 0);
-                                boRetour = (bool)objectType.InvokeMember("load",
+                                boRetour &= (bool)objectType.InvokeMember("load",
                                                   BindingFlags.InvokeMethod,
                                                   null,
                                                   oFieldInfo.GetValue(this),

@@ -73,7 +73,8 @@ namespace PelbeTix.Commons.BO
                 string sPropertyName = info.Name;
                 PropertyInfo oPropertyInfo = objectType.GetProperty(sPropertyName);
                 object oValue = oPropertyInfo.GetValue(this, null);
-                if (oValue != null)
+                // ErrorList and WarningList hold the parse messages, not data.
+                if (oValue != null && sPropertyName != "ErrorList" && sPropertyName != "WarningList")
                 {
                     string sValue = oValue.ToString().Trim();
                     if (sValue.Length > 0 && sValue != "0")
@@ -114,11 +115,13 @@ namespace PelbeTix.Commons.BO
             {
                 string sFieldName = info.Name;
                 PropertyInfo oFieldInfo = objectType.GetProperty(sFieldName);
+                // ErrorList and WarningList hold the parse messages, not data: they are not written.
+                if (sFieldName == "ErrorList" || sFieldName == "WarningList") continue;
                 // A nested object is written through toXml only when its type derives directly
                 // from Base.
                 if (oFieldInfo.PropertyType.BaseType == typeof(Base))
                 {
-                    string sXml = (string)objectType.InvokeMember(
+                    string sXml = (string)typeof(Base).InvokeMember(
                                       "toXml",
                                       BindingFlags.InvokeMethod,
                                       null, oFieldInfo.GetValue(this, null),
@@ -131,7 +134,7 @@ namespace PelbeTix.Commons.BO
                     foreach (Object oObject in (IList)oFieldInfo.GetValue(this, null))
                     {
                         if (oObject.GetType().BaseType != typeof(Base)) throw new Exception("Objet de type " + oObject.GetType().FullName + " non géré dans la liste");
-                        string sXml = (string)objectType.InvokeMember(
+                        string sXml = (string)typeof(Base).InvokeMember(
                                           "toXml",
                                           BindingFlags.InvokeMethod,
                                           null, oObject,
@@ -156,7 +159,8 @@ namespace PelbeTix.Commons.BO
                         if (!string.IsNullOrEmpty(sString))
                         {
                             sXmlString.Append("<").Append(sFieldName).Append(">");
-                            sXmlString.Append("<![CDATA[").Append(sString).Append("]]>");
+                            // A "]]>" in the text is split over two CDATA sections.
+                            sXmlString.Append("<![CDATA[").Append(sString.Replace("]]>", "]]]]><![CDATA[>")).Append("]]>");
                             sXmlString.Append("</").Append(sFieldName).AppendLine(">");
                         }
                     }
@@ -387,7 +391,7 @@ namespace PelbeTix.Commons.BO
                             {
                                 object[] oParam = new object[1];
                                 oParam.SetValue(node, 0);
-                                boRetour = (bool)objectType.InvokeMember("load",
+                                boRetour &= (bool)typeof(Base).InvokeMember("load",
                                                   BindingFlags.InvokeMethod,
                                                   null,
                                                   oPropertyInfo.GetValue(this, null),

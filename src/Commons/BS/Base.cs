@@ -50,9 +50,9 @@ namespace PelbeTix.Commons.BS
         protected string getExcelColumn(int iColumn)
         {
             string[] sTab = {"A", "B", "C", "D", "E", "F", "G", "H", "I", "J", "K", "L", "M", "N", "O", "P", "Q", "R", "S", "T", "U", "V", "W", "X", "Y", "Z"};
-            // At most two letters are produced, so anything above 26 * 26 = 676 returns an empty
-            // string.
-            if (iColumn > (sTab.Length * sTab.Length)) return "";
+            // At most two letters are produced, so anything above 26 + 26 * 26 = 702 (ZZ) returns
+            // an empty string.
+            if (iColumn > (sTab.Length + sTab.Length * sTab.Length)) return "";
             // For 0 or less, both parts come out as 0, so the result is an empty string.
             int iDiza = (iColumn - 1) / sTab.Length;
             int iUnit = (iColumn - 1) % sTab.Length + 1;

@@ -90,9 +90,9 @@ namespace PelbeTix.CynoNor.Deposit.BS
         {
             string[] aColumn = { "A","B","C","D","E","F","G","H","I","J","K","L","M","N","O","P","Q","R","S","T","U","V","W","X","Y","Z" };
 
-            // Only one- and two-letter names are built. Any column above 26*26 = 676 returns an
-            // empty string.
-            if (iColumn > (aColumn.Length * aColumn.Length))
+            // Only one- and two-letter names are built. Any column above 26+26*26 = 702 (ZZ)
+            // returns an empty string.
+            if (iColumn > (aColumn.Length + aColumn.Length * aColumn.Length))
                 return "";
 
             // Columns are 1-based. For 28, iColA = 27/26 = 1 and iColB = 27%26+1 = 2, which gives
