@@ -1,7 +1,7 @@
 // Stand-in for the online TrackOnLine REST service that BS.TrackOnLine calls, which can't be had
 // here. It listens on 127.0.0.1 over HttpListener, keeps the locations and transactions that it is
 // sent in memory (it starts empty), checks them and answers with the batch results that
-// BO.ResultBatch reads. Start: mono TrackOnLineStub.exe [PORT] [APIKEY] (8089 and YOUR_API_KEY by
+// BO.ResultBatch reads; a number or a batch that it does not know answers 404. Start: mono TrackOnLineStub.exe [PORT] [APIKEY] (8089 and YOUR_API_KEY by
 // default); it runs until stopped.
 using System;
 using System.Collections.Generic;
@@ -22,6 +22,13 @@ namespace TrackOnLineStub
         private readonly string _sApiKey;
         private readonly object _oLock = new object();
         private readonly Dictionary<string, JObject> _oResults = new Dictionary<string, JObject>();
+        private readonly Dictionary<string, int> _oPolls = new Dictionary<string, int>();
+
+        /// <summary>
+        /// How many times a batch's result answers 202 (still being processed) before it is given;
+        /// 0 by default.
+        /// </summary>
+        public int PendingPolls = 0;
 
         /// <summary>
         /// What was stored, by location number and by transaction number, as it was sent.
@@ -118,8 +125,8 @@ namespace TrackOnLineStub
                 JObject oLocation;
                 if (!Locations.TryGetValue(oRequest.QueryString["Number"] ?? "", out oLocation))
                 {
-                    iStatus = 204;
-                    return null;
+                    iStatus = 404;
+                    return error(404, "Not Found", "location " + oRequest.QueryString["Number"]);
                 }
                 JObject oAnswer = new JObject();
                 oAnswer["number"] = oLocation["number"];
@@ -155,11 +162,16 @@ namespace TrackOnLineStub
             }
             JObject oBatchResult;
             if (oRequest.HttpMethod == "GET" && _oResults.TryGetValue(sPath, out oBatchResult))
-                return oBatchResult.ToString();
-            if (oRequest.HttpMethod == "GET" && sPath.Contains("/result/"))
             {
-                iStatus = 204;
-                return null;
+                int iPolls;
+                _oPolls.TryGetValue(sPath, out iPolls);
+                _oPolls[sPath] = iPolls + 1;
+                if (iPolls < PendingPolls)
+                {
+                    iStatus = 202;
+                    return null;
+                }
+                return oBatchResult.ToString();
             }
             iStatus = 404;
             return error(404, "Not Found", sPath);

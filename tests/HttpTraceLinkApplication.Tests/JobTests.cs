@@ -17,7 +17,7 @@ namespace HttpTraceLinkApplication.Tests
         {
             _oVariables._Batch_ImportPath = "import";
             _oVariables._Batch_ArchivePath = "archive/<senderid>";
-            writeFile("import/good.csv", cDepositHeader,
+            writeFile("import/good.csv", "", cDepositHeader,
                 "1001;2001;BL-1;01/12/2026;RCC;10",
                 "1001;2001;BL-1;01/12/2026;MNT;20",
                 "1001;2001;BL-2;2026-12-02;ETAGE;5");
@@ -75,7 +75,7 @@ namespace HttpTraceLinkApplication.Tests
         [Fact]
         public void Locations_from_a_csv_are_stored_with_their_fields_and_extra_column()
         {
-            string sFile = writeFile("locations.csv",
+            string sFile = writeFile("locations.csv", "",
                 "Number;Name;Type;EmailAddress;City;DepotRef;ExternalNumbers;ExternalSources",
                 "1001;Dépôt Lille;CompanyLocation;lille@example.com;Lille;DL-01;A1;erp",
                 "2001;Magasin Arras;customer;arras@example.com;;;;");
@@ -97,6 +97,7 @@ namespace HttpTraceLinkApplication.Tests
         [Fact]
         public void Locations_from_a_workbook_are_stored()
         {
+            _oServer.PendingPolls = 2;
             Assert.Equal(0, Program.Main(new[] { "locations", data("locations.xlsx") }));
 
             Assert.Equal(new[] { "3001", "3002" }, _oServer.Locations.Keys.OrderBy(s => s));
@@ -109,6 +110,7 @@ namespace HttpTraceLinkApplication.Tests
         public void Deposit_sheet_of_version_11_03_posts_its_transactions_from_the_sender()
         {
             addDepots();
+            _oServer.PendingPolls = 2;
 
             Assert.Equal(0, Program.Main(new[] { "deposit", data("deposit-1103.xlsx"), "1001" }));
 

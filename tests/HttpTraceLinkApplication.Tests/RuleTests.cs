@@ -244,19 +244,22 @@ namespace HttpTraceLinkApplication.Tests
             oLocation.Number = "1001";
             oLocation.Name = "Dépôt \"Lille\"";
             oLocation.Type = BO.Location.TypeValues.Customer;
-            oLocation.ExternalNumbers = "A1,B2";
+            oLocation.ExternalNumbers = "A1,B2,C3";
             oLocation.ExternalSources = "erp,gln";
+            oLocation.GpsLatitude = 50.5;
             oLocation.PresencesOfNewColumns[0] = true;
             oLocation.ValuesOfNewColumns[0] = "DL-01";
 
-            JObject oJson = JObject.Parse(oLocation.toJson(list("NUMBER", "NAME", "TYPE", "CITY")));
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            JObject oJson = JObject.Parse(oLocation.toJson(list("NUMBER", "NAME", "TYPE", "CITY", "GPSLATITUDE", "GPSLONGITUDE")));
 
             Assert.Equal("Dépôt Lille", (string)oJson["name"]);
             Assert.Equal("", (string)oJson["city"]);
             Assert.Null(oJson["telephone"]);
             Assert.Equal("DL-01", (string)oJson["depotref"]);
             Assert.Null(oJson["zone"]);
-            Assert.Equal(new[] { "erp:A1", "gln:B2" }, oJson["externalNumbers"].Select(o => o["source"] + ":" + o["number"]));
+            Assert.Equal(new[] { "erp:A1", "gln:B2", ":C3" }, oJson["externalNumbers"].Select(o => o["source"] + ":" + o["number"]));
+            Assert.Equal(50.5, (double)oJson["gps"]["latitude"]);
         }
 
         [Fact]

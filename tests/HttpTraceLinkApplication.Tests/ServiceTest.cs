@@ -15,7 +15,8 @@ namespace HttpTraceLinkApplication.Tests
 {
     /// <summary>
     /// Each test gets the settings read anew from App.config, the service stand-in started on a
-    /// free port with Webservice_Url pointing at it, and a working folder as current folder.
+    /// free port with Webservice_Url pointing at it, and a working folder as current folder; its
+    /// culture is given back at the end.
     /// </summary>
     public abstract class ServiceTest : IDisposable
     {
@@ -23,6 +24,7 @@ namespace HttpTraceLinkApplication.Tests
         protected readonly Variables _oVariables;
         protected readonly string _sDir;
         private readonly string _sCurrentDirectory = Environment.CurrentDirectory;
+        private readonly System.Globalization.CultureInfo _oCulture = System.Threading.Thread.CurrentThread.CurrentCulture;
 
         protected ServiceTest()
         {
@@ -41,6 +43,7 @@ namespace HttpTraceLinkApplication.Tests
         {
             _oServer.Stop();
             Environment.CurrentDirectory = _sCurrentDirectory;
+            System.Threading.Thread.CurrentThread.CurrentCulture = _oCulture;
             Directory.Delete(_sDir, true);
         }
 

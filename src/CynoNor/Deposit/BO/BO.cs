@@ -499,13 +499,13 @@ namespace PelbeTix.CynoNor.Deposit.BO
                 localJson += "\t\"legalEntityIdentifier\" : \"" + LegalEntityIdentifier.Replace("\"", "").Replace("\n", "") + "\",\n";
             }
             // GPS is sent only when both coordinate columns are present, with radius fixed at 0.
-            // ToString uses the current culture, so the decimal separator in the output depends on
-            // that culture.
+            // The coordinates are written in the invariant culture, with a '.' whatever the
+            // current culture.
             if (oHeader.Contains("GPSLATITUDE") & oHeader.Contains("GPSLONGITUDE"))
             {
                 localJson += "\t\"gps\" : {\n";
-                localJson += "\t\t\"latitude\" : " + GpsLatitude.ToString() + ",\n";
-                localJson += "\t\t\"longitude\" : " + GpsLongitude.ToString() + ",\n";
+                localJson += "\t\t\"latitude\" : " + GpsLatitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\n";
+                localJson += "\t\t\"longitude\" : " + GpsLongitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\n";
                 localJson += "\t\t\"radius\" : 0,\n";
                 localJson += "\t},\n";
             }
@@ -593,7 +593,8 @@ namespace PelbeTix.CynoNor.Deposit.BO
                 for (int i = 0; i < lExternalNumbers.Length; ++i) {
                     if (!String.IsNullOrEmpty(lExternalNumbers[i])) {
                         localJson += "\t\t{\n";
-                        localJson += "\t\t\t\"source\" : \"" + lExternalSources[i] + "\",\n";
+                        // A number with no source of its own is sent with an empty source.
+                        localJson += "\t\t\t\"source\" : \"" + (i < lExternalSources.Length ? lExternalSources[i] : "") + "\",\n";
                         localJson += "\t\t\t\"number\" : \"" + lExternalNumbers[i] + "\",\n";
                         localJson += "\t\t}";
                         if (i < lExternalNumbers.Length - 1) { localJson += ","; }

@@ -124,18 +124,18 @@ namespace PelbeTix.CynoNor.Deposit.BS
         }
 
         /// <summary>
-        /// Turns a 1-based column index into Excel letters. For example 28 gives 28 / 26 = 1, so
-        /// "A", and 28 % 26 = 2, so "B", which makes "AB".
+        /// Turns a 1-based column index into Excel letters. For example 28 gives 27 / 26 = 1, so
+        /// "A", and 27 % 26 + 1 = 2, so "B", which makes "AB".
         /// </summary>
         protected string getExcelColumn(int iColumn)
         {
             string[] aColumns = { "A", "B", "C", "D", "E", "F", "G", "H", "I", "J", "K", "L", "M", "N", "O", "P", "Q", "R", "S", "T", "U", "V", "W", "X", "Y", "Z" };
-            // Indexes above 26 * 26 = 676 return an empty string instead of a two-letter name.
-            if (iColumn > aColumns.Length * aColumns.Length)
+            // Indexes above 26 + 26 * 26 = 702 (ZZ) return an empty string.
+            if (iColumn > aColumns.Length + aColumns.Length * aColumns.Length)
                 return "";
 
-            int iFirstDigit = iColumn / aColumns.Length;
-            int iSecondDigit = iColumn % aColumns.Length;
+            int iFirstDigit = (iColumn - 1) / aColumns.Length;
+            int iSecondDigit = (iColumn - 1) % aColumns.Length + 1;
 
             String sResult = "";
             if (iFirstDigit >= 1)
@@ -192,7 +192,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
             }
             else if (!String.IsNullOrEmpty(sLocationBarCode))
             {
-                _oMessageList.Add(new Error("ID du magasin '" + sLocationBarCode + "' : Cette version du logiciel ne gère plus ce champ ", iLineNr, "C"));
+                _oMessageList.Add(new Error("ID du magasin '" + sLocationBarCode + "' : Cette version du logiciel ne gère plus ce champ ", iLineNr, "D"));
                 bResult = false;
             }
 
@@ -247,17 +247,17 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Format Date Destinataire  incorrect", iLineNr, "W"));
+                    _oMessageList.Add(new Error("Format Date Destinataire  incorrect", iLineNr, "X"));
                     bResult = false;
                 }
                 if (_nRulesMinOffsetDate != 0 && dtTransactionCounterPart.CompareTo(DateTime.Now.AddDays(_nRulesMinOffsetDate)) < 0)
                 {
-                    _oMessageList.Add(new Error("Date Destinataire trop ancienne", iLineNr, "W"));
+                    _oMessageList.Add(new Error("Date Destinataire trop ancienne", iLineNr, "X"));
                     bResult = false;
                 }
                 if (_nRulesMinOffsetDate != 0 && dtTransactionCounterPart.CompareTo(DateTime.Now.AddDays(_nRulesMaxOffsetDate)) > 0)
                 {
-                    _oMessageList.Add(new Error("Date Destinataire trop éloignée", iLineNr, "W"));
+                    _oMessageList.Add(new Error("Date Destinataire trop éloignée", iLineNr, "X"));
                     bResult = false;
                 }
             }
@@ -311,7 +311,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
             }
 
-            // Columns H and S both feed article 1001, and their quantities are added into one
+            // Columns H and T both feed article 1001, and their quantities are added into one
             // item.
             if (!String.IsNullOrEmpty(values[7]) || !String.IsNullOrEmpty(values[19]))
             {
@@ -336,7 +336,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                         oItemDetail.Quantity = iQty + oItemDetail.Quantity;
                     else
                     {
-                        _oMessageList.Add(new Error("Quantité CC Montant incorrecte", iLineNr, "S"));
+                        _oMessageList.Add(new Error("Quantité CC Montant incorrecte", iLineNr, "T"));
                         bResult = false;
                     }
                 }
@@ -403,7 +403,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité Base CC plaque incorrecte", iLineNr, "L"));
+                    _oMessageList.Add(new Error("Quantité Base CC plaque incorrecte", iLineNr, "M"));
                     bResult = false;
                 }
             }
@@ -416,7 +416,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité DC Base incorrecte", iLineNr, "M"));
+                    _oMessageList.Add(new Error("Quantité DC Base incorrecte", iLineNr, "N"));
                     bResult = false;
                 }
             }
@@ -429,7 +429,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité DC Montant incorrecte", iLineNr, "N"));
+                    _oMessageList.Add(new Error("Quantité DC Montant incorrecte", iLineNr, "O"));
                     bResult = false;
                 }
             }
@@ -442,7 +442,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité DC Etage Bois incorrecte", iLineNr, "O"));
+                    _oMessageList.Add(new Error("Quantité DC Etage Bois incorrecte", iLineNr, "P"));
                     bResult = false;
                 }
             }
@@ -455,7 +455,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité DC Etage Plastique incorrecte", iLineNr, "P"));
+                    _oMessageList.Add(new Error("Quantité DC Etage Plastique incorrecte", iLineNr, "Q"));
                     bResult = false;
                 }
             }
@@ -468,7 +468,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité DC Rehausse Plastique incorrecte", iLineNr, "Q"));
+                    _oMessageList.Add(new Error("Quantité DC Rehausse Plastique incorrecte", iLineNr, "R"));
                     bResult = false;
                 }
             }
@@ -481,7 +481,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité 1/2CC Base incorrecte", iLineNr, "R"));
+                    _oMessageList.Add(new Error("Quantité 1/2CC Base incorrecte", iLineNr, "S"));
                     bResult = false;
                 }
             }
@@ -494,7 +494,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
                 else
                 {
-                    _oMessageList.Add(new Error("Quantité 1/2CC Etage incorrecte", iLineNr, "S"));
+                    _oMessageList.Add(new Error("Quantité 1/2CC Etage incorrecte", iLineNr, "U"));
                     bResult = false;
                 }
             }
@@ -972,9 +972,9 @@ namespace PelbeTix.CynoNor.Deposit.BS
         {
             bool bResult = true;
 
-            // The first line is always read as the header. Blank lines are skipped before this
-            // call but still counted, so a leading blank line moves the header off line 1.
-            if (iLineNr == 1)
+            // The first non-blank line is read as the header: each load starts with no header.
+            // Blank lines are skipped before this call but still counted in iLineNr.
+            if (_oHeader == null)
             {
                 _oHeader = extractLine(input.ToUpper());
                 if (!VerifyHeaders(ref _oHeader))
@@ -1020,6 +1020,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
             {
                 _oMessageList.Clear();
 
+                _oHeader = null;
                 _oValues = new List<string>();
                 _oTransactionList = new Dictionary<string, Transaction>();
 
@@ -1100,9 +1101,9 @@ namespace PelbeTix.CynoNor.Deposit.BS
 
             var oTrackOnLine = new TrackOnLine();
 
-            // Batch count is Count / 40 + 1, so 85 transactions give three batches of 40, 40 and
-            // 5, sent in dictionary order.
-            for (int j = 0; j < (aoTransaction.Count / iSare) + 1; j++)
+            // Batch count is Count / 40 rounded up, so 85 transactions give three batches of 40, 40
+            // and 5, sent in dictionary order, and 40 give one.
+            for (int j = 0; j < (aoTransaction.Count + iSare - 1) / iSare; j++)
             {
                 var aoTransactions = new List<Transaction>();
 

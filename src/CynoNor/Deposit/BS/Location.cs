@@ -19,10 +19,9 @@ namespace PelbeTix.CynoNor.Deposit.BS
         {
             bool bResult = true;
 
-            // The first non-blank line is always treated as the header. In the CSV path, blank
-            // lines still advance iLineNr, so a file that starts with a blank line never checks
-            // its header.
-            if (iLineNr == 1)
+            // The first non-blank line is always treated as the header: each load starts with no
+            // header. Blank lines still advance iLineNr, so line numbers stay those of the file.
+            if (_oHeader == null)
             {
                 // The header is upper-cased here so that the lookups in VerifyHeaders and
                 // loadNewColumns can compare it against upper-cased names.
@@ -145,6 +144,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
             Workbook oWb = null;
 
             _oMessageList.Clear();
+            _oHeader = null;
             _oValues = new List<string>();
             _oLocationList = new Dictionary<string, BO.Location>();
 
@@ -274,6 +274,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
 
             _oMessageList.Clear();
 
+            _oHeader = null;
             _oValues = new List<string>();
             _oLocationList = new Dictionary<string, BO.Location>();
 
@@ -352,10 +353,9 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 oToSendLocationList.Add(oLoc);
 
             TrackOnLine oTrack = new TrackOnLine();
-            // Integer division plus one gives the batch count: 120 records make 120/50+1 = 3
-            // batches of 50, 50 and 20. When the count is an exact multiple, for example 100, the
-            // last pass is empty and postLocations is still called with an empty list.
-            for (int i = 0; i < oToSendLocationList.Count / iMAX_DEPOSITS_SENT + 1; i++)
+            // The batch count is rounded up: 120 records make 3 batches of 50, 50 and 20, and 100
+            // records make 2, so postLocations is never called with an empty list.
+            for (int i = 0; i < (oToSendLocationList.Count + iMAX_DEPOSITS_SENT - 1) / iMAX_DEPOSITS_SENT; i++)
             {
                 List<BO.Location> oFromNToM = new List<BO.Location>();
                 for (int j = 0; j < iMAX_DEPOSITS_SENT && (j + (i * iMAX_DEPOSITS_SENT) < oToSendLocationList.Count); j++)

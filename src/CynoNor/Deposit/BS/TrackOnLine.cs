@@ -354,9 +354,9 @@ namespace PelbeTix.CynoNor.Deposit.BS {
             // stored as not found decides whether the service is asked again.
             if (oLoc != null) return oLoc;
 
-            // The number is appended without URL encoding, so characters such as "&" or spaces in
-            // pNumber change the query sent.
-            String url = URL + @"/location?Number=" + pNumber;
+            // The number is URL-encoded, so characters such as "&" or spaces in pNumber stay part
+            // of the number.
+            String url = URL + @"/location?Number=" + WebUtility.UrlEncode(pNumber);
 
             WebRequest loWebService = WebRequest.Create(url);
             WebProxyConfigurator oProxy = new WebProxyConfigurator();
@@ -374,9 +374,12 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
             } catch (WebException leException1) {
 
-                // The original WebException is not kept as the inner exception; only its message
-                // is carried into the new one.
-                throw new Exception(@"Impossible de se connecter à TrackOnLine : "+ leException1.Message);
+                // An error status, such as 404, comes with its response and is handled below. With
+                // no response, the original WebException is not kept as the inner exception; only
+                // its message is carried into the new one.
+                loResponse = (HttpWebResponse)leException1.Response;
+                if (loResponse == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : "+ leException1.Message);
         
             }
 
@@ -400,6 +403,7 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
             } else if (lnStatus == HttpStatusCode.NoContent || lnStatus == HttpStatusCode.NotFound) {
 
+                loResponse.Close();
                 // Sauvegarde en cache
                 Variables.getSingleton().saveLocation(pNumber, "", false, "", "");
                 // The miss is cached, with its flag set to false, before null is returned, so a
@@ -487,8 +491,9 @@ namespace PelbeTix.CynoNor.Deposit.BS {
             } catch (WebException leException1) {
 
                 // Response is present only when the server replied. A pure connection failure
-                // leaves it null, and reading it then raises NullReferenceException instead of the
-                // message below.
+                // leaves it null and is reported as such.
+                if (leException1.Response == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
                 StreamReader loStreamRead = new StreamReader(leException1.Response.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
 
@@ -571,9 +576,11 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
             } catch (WebException leException1) {
 
-                // Any WebException, including an error HTTP status, surfaces here as a connection
-                // failure with the status only in the message.
-                throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
+                // An error HTTP status comes with its response and is handled below; only a
+                // failure with no response surfaces here as a connection failure.
+                loResponse = (HttpWebResponse)leException1.Response;
+                if (loResponse == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
 
             }
 
@@ -590,12 +597,15 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
             } else if (lnStatus == HttpStatusCode.NoContent || lnStatus == HttpStatusCode.NotFound) {
 
+                loResponse.Close();
                 // Null tells the polling loop to stop, so a batch the service cannot find ends the
                 // wait instead of timing out.
                 return null;
 
             } else if (lnStatus == HttpStatusCode.Accepted) {
 
+                // The response is closed so that its connection serves the next poll.
+                loResponse.Close();
                 // 202 means the batch is still being processed. A placeholder carrying the GUID
                 // keeps the polling loop going.
                 ResultBatch ob = new ResultBatch();
@@ -666,8 +676,10 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
             } catch (WebException leException1) {
 
-                // The error stream exists only if the server replied. Without a response, this
-                // line throws before the service message is built.
+                // The error stream exists only if the server replied. Without a response, the
+                // connection failure is reported instead of the service message.
+                if (leException1.Response == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
                 StreamReader loStreamRead = new StreamReader(leException1.Response.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
 
@@ -746,9 +758,11 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
             } catch (WebException leException1) {
 
-                // Connection failures and error HTTP statuses both end here, with the status
-                // visible only through the message.
-                throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
+                // Error HTTP statuses come with their response and are handled below; connection
+                // failures end here.
+                loResponse = (HttpWebResponse)leException1.Response;
+                if (loResponse == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
 
             }
 
@@ -763,11 +777,14 @@ namespace PelbeTix.CynoNor.Deposit.BS {
 
             } else if (lnStatus == HttpStatusCode.NoContent || lnStatus == HttpStatusCode.NotFound) {
 
+                loResponse.Close();
                 // Null stops the caller's polling loop immediately.
                 return null;
 
             } else if (lnStatus == HttpStatusCode.Accepted) {
 
+                // The response is closed so that its connection serves the next poll.
+                loResponse.Close();
                 // 202 means still processing. The placeholder keeps the GUID and sets NotFinished
                 // so polling continues.
                 ResultBatch ob = new ResultBatch();
