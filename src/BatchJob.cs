@@ -71,6 +71,10 @@ namespace PelbeTix
                         if (objFileStream != null) objFileStream.Dispose();
                     }
 
+                    // The sender number is this file's own: an ignored file, or one that names no
+                    // sender, is archived under "Unknown" and not under the previous file's sender.
+                    Variables.getSingleton()._Deposit.SenderNumber = "";
+
                     // Traitement du fichier
                     if (objFile.Extension.ToLower() != ".txt" && objFile.Extension.ToLower() != ".csv")
                     {
@@ -115,10 +119,11 @@ namespace PelbeTix
 
                             try
                             {
-                                objMail.sendMail(Variables.getSingleton()._Smtp_From
+                                if (objMail.sendMail(Variables.getSingleton()._Smtp_From
                                             , strEmails
                                             , "[CynoNor] Intégration réussie"
-                                            , "Votre fichier " + objFile.Name + " a été correctement intégré sur CynoNor.");
+                                            , "Votre fichier " + objFile.Name + " a été correctement intégré sur CynoNor.") == false)
+                                        MyGeneralLogger.Error("Impossible d'envoyer la notification par email : " + objFile.FullName);
                             }
                             catch (Exception ex)
                             {
@@ -157,8 +162,8 @@ namespace PelbeTix
 
                     // The archive path is lower-cased before the "<senderid>" check, so the token
                     // matches whatever its case in the settings, but the whole resulting folder
-                    // path is lower-case too. The sender number comes from the last file loaded;
-                    // if it is empty, the file goes to "Unknown".
+                    // path is lower-case too. The sender number comes from this file's lines; if
+                    // it is empty, the file goes to "Unknown".
                     if (strDir.IndexOf("<senderid>") > -1)
                     {
                         if (!string.IsNullOrEmpty(Variables.getSingleton()._Deposit.SenderNumber))
