@@ -562,12 +562,12 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 }
 
                 int iSilentLines = 0;
-                // iLine_2 counts the rows read and is what the worker's progress shows. Reading
+                // iRowCount counts the rows read and is what the worker's progress shows. Reading
                 // stops at row 20000 at the latest.
-                for (int iLine = 9, iLine_2 = 0; iLine < MAX_LINES; iLine++, iLine_2++)
+                for (int iLine = 9, iRowCount = 0; iLine < MAX_LINES; iLine++, iRowCount++)
                 {
                     if (_BckgndWorker != null)
-                        _BckgndWorker.ReportProgress(iLine_2);
+                        _BckgndWorker.ReportProgress(iRowCount);
 
 
                     string sResult = "";
@@ -615,7 +615,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
         /// Turns one CSV detail into a transaction item. Lines with the same from_to_ref key are
         /// merged into one transaction with several items.
         /// </summary>
-        protected bool extractDespositDetailToTransaction(TransactionCSV oDetail, int iLineNr)
+        protected bool extractDepositDetailToTransaction(TransactionCSV oDetail, int iLineNr)
         {
             // on blanchit systematiquement le numero de depot 
             _sSenderNumber = "";
@@ -1039,8 +1039,8 @@ namespace PelbeTix.CynoNor.Deposit.BS
                             bResult = false;
                         else if (oDetail != null && !oDetail.isEmpty())
                         {
-                            // extractDespositDetailToTransaction peut potentiellement ajouter des erreurs 
-                            if (!extractDespositDetailToTransaction(oDetail, iLineNr))
+                            // extractDepositDetailToTransaction peut potentiellement ajouter des erreurs 
+                            if (!extractDepositDetailToTransaction(oDetail, iLineNr))
                                 bResult = false;
                         }
                     }
@@ -1088,7 +1088,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
             bool bResult = true;
 
             // Number of transactions posted to the web service per call.
-            int iSare = 40;
+            int iBatchSize = 40;
 
             // Messages from loading are cleared here, so after sending the list holds only web
             // service results.
@@ -1103,14 +1103,14 @@ namespace PelbeTix.CynoNor.Deposit.BS
 
             // Batch count is Count / 40 rounded up, so 85 transactions give three batches of 40, 40
             // and 5, sent in dictionary order, and 40 give one.
-            for (int j = 0; j < (aoTransaction.Count + iSare - 1) / iSare; j++)
+            for (int j = 0; j < (aoTransaction.Count + iBatchSize - 1) / iBatchSize; j++)
             {
                 var aoTransactions = new List<Transaction>();
 
-                // Index i + j * iSare picks the j-th slice of 40; the bound on Count keeps the
+                // Index i + j * iBatchSize picks the j-th slice of 40; the bound on Count keeps the
                 // last slice short instead of reading past the end.
-                for (int i = 0; i < iSare && (i + j * iSare) < aoTransaction.Count; i++)
-                    aoTransactions.Add(aoTransaction[i + j * iSare]);
+                for (int i = 0; i < iBatchSize && (i + j * iBatchSize) < aoTransaction.Count; i++)
+                    aoTransactions.Add(aoTransaction[i + j * iBatchSize]);
 
                 // Each batch is posted and handled on its own: an exception in one batch is logged
                 // and reported, and the loop goes on to the next batch.

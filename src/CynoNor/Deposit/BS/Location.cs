@@ -190,7 +190,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                             bResult = false;
                         else if (oDetail != null && !oDetail.isEmpty())
                         {
-                            // Overwrite the Transaction if it exists
+                            // Overwrite the location if it exists
                             _oLocationList[oDetail.Number] = oDetail;
                         }
                     }
@@ -294,7 +294,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                         bResult = false;
                     else if (oDetail != null && !oDetail.isEmpty())
                     {
-                       // Overwrite the Transaction if it exists
+                       // Overwrite the location if it exists
                         _oLocationList[oDetail.Number] = oDetail;
                     }
                     iLineNr++;
@@ -343,7 +343,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
         {
             bool bResult = true;
 
-            int iMAX_DEPOSITS_SENT = 50;
+            int iBatchSize = 50;
 
             // Messages from the earlier load are cleared here, so MessageList afterwards holds
             // only the results of sending.
@@ -355,11 +355,11 @@ namespace PelbeTix.CynoNor.Deposit.BS
             TrackOnLine oTrack = new TrackOnLine();
             // The batch count is rounded up: 120 records make 3 batches of 50, 50 and 20, and 100
             // records make 2, so postLocations is never called with an empty list.
-            for (int i = 0; i < (oToSendLocationList.Count + iMAX_DEPOSITS_SENT - 1) / iMAX_DEPOSITS_SENT; i++)
+            for (int i = 0; i < (oToSendLocationList.Count + iBatchSize - 1) / iBatchSize; i++)
             {
                 List<BO.Location> oFromNToM = new List<BO.Location>();
-                for (int j = 0; j < iMAX_DEPOSITS_SENT && (j + (i * iMAX_DEPOSITS_SENT) < oToSendLocationList.Count); j++)
-                    oFromNToM.Add(oToSendLocationList[j+i*iMAX_DEPOSITS_SENT]);
+                for (int j = 0; j < iBatchSize && (j + (i * iBatchSize) < oToSendLocationList.Count); j++)
+                    oFromNToM.Add(oToSendLocationList[j+i*iBatchSize]);
 
                 try
                 {
