@@ -711,8 +711,8 @@ namespace PelbeTix.CynoNor.Deposit.BS
             int iTypeValue = -1;
             if (String.IsNullOrEmpty(oDetail.TransactionType))
             {
-                // With no type given, 60 is used, the same code as "declare".
-                iTypeValue = 60;    // pas d'action directe 
+                // With no type given, Declare (60) is used, the same code as "declare".
+                iTypeValue = (int)Transaction.TypeCodesValues.Declare;    // pas d'action directe 
             }
 
             else
@@ -720,61 +720,61 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 switch (oDetail.TransactionType.Trim().ToLower())
                 {
                     case "startbalance":
-                        iTypeValue = 0;
+                        iTypeValue = (int)Transaction.TypeCodesValues.StartBalance;
                         break;
                     case "externalstartbalance":
-                        iTypeValue = 1;
+                        iTypeValue = (int)Transaction.TypeCodesValues.ExternalStartBalance;
                         break;
                     case "correction":
-                        iTypeValue = 5;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Correction;
                         break;
                     case "transfer":
-                        iTypeValue = 15;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Transfer;
                         break;
                     case "agreement":
-                        iTypeValue = 16;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Agreement;
                         break;
                     case "damaged":
-                        iTypeValue = 25;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Damaged;
                         break;
                     case "lost":
-                        iTypeValue = 30;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Lost;
                         break;
                     case "found":
-                        iTypeValue = 35;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Found;
                         break;
                     case "order":
-                        iTypeValue = 50;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Order;
                         break;
                     case "collection":
-                        iTypeValue = 55;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Collection;
                         break;
                     case "declare":
-                        iTypeValue = 60;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Declare;
                         break;
                     case "return":
-                        iTypeValue = 65;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Return;
                         break;
                     case "returndelivered":
-                        iTypeValue = 67;
+                        iTypeValue = (int)Transaction.TypeCodesValues.ReturnDelivered;
                         break;
                     case "interdepottransfer":
-                        iTypeValue = 70;
+                        iTypeValue = (int)Transaction.TypeCodesValues.InterDepotTransfer;
                         break;
                     case "intradepottransfer":
-                        iTypeValue = 75;
+                        iTypeValue = (int)Transaction.TypeCodesValues.IntraDepotTransfer;
                         break;
                     case "exchange":
-                        iTypeValue = 80;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Exchange;
                         break;
                     case "purchase":
-                        iTypeValue = 90;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Purchase;
                         break;
                     case "sale":
-                        iTypeValue = 95;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Sale;
                         break;
                     case "unknown":
-                        iTypeValue = 99;
+                        iTypeValue = (int)Transaction.TypeCodesValues.Unkonwn;
                         break;
                     // Labels not in the fixed list are looked up, ignoring case, in the configured
                     // types. The last match wins, and an Id that is not a number leaves -1.
