@@ -550,8 +550,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                 Excel.Sheets oSheets = wb.Sheets;
                 Excel.Worksheet ws = (Excel.Worksheet)oSheets.get_Item(1);
                 Excel.Range range1 = ws.get_Range("F2", Type.Missing);
-                object objFormat = range1.Text;
-                sVersion = objFormat.ToString().Trim();
+                sVersion = range1.Text.ToString().Trim();
                 // Whatever the current culture uses as decimal separator is turned into '.', so
                 // "11,03" on a French system still matches "11.03".
                 sVersion = sVersion.Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator, ".");
@@ -576,7 +575,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
                     range1 = ws.get_Range("A" + iLine.ToString() + ":BZ" + iLine.ToString(), Type.Missing);
                     foreach (Excel.Range cell in range1.Cells)
                         if (cell.Text != null)
-                            sResult += ((object)cell.Text).ToString().Trim() + ";";
+                            sResult += cell.Text.ToString().Trim() + ";";
 
                     if (sResult.Replace(";", "").Length == 0)
                         iSilentLines++;
@@ -597,10 +596,9 @@ namespace PelbeTix.CynoNor.Deposit.BS
             }
             catch (System.Exception e)
             {
-                string sMsg = e.Message;
                 // Any failure is rethrown with a readable message and the original kept as the
                 // inner exception. The finally block still closes the workbook without saving.
-                throw new Exception("Une erreur est survenue pendant la lecture du fichier (" + sMsg + ")", e);
+                throw new Exception("Une erreur est survenue pendant la lecture du fichier (" + e.Message + ")", e);
             }
             finally
             {
@@ -1010,9 +1008,6 @@ namespace PelbeTix.CynoNor.Deposit.BS
 
         public bool loadCsv(String sFilePath)
         {
-            List<string> oHeadersFile = null;
-            List<string> oHeaders = null;
-
             StreamReader file = null;
 
             Boolean bResult = true;
@@ -1063,14 +1058,11 @@ namespace PelbeTix.CynoNor.Deposit.BS
             }
             catch (IOException i)
             {
-                var s = i.Message;
                 // IO failures are rethrown with a message about the file being missing or locked.
                 throw new Exception("Fichier inaccessible, vérifier qu'il existe et qu'il n'est pas ouvert par une autre application !", i);
             }
             finally
             {
-                if (oHeadersFile != null) oHeadersFile.Clear();
-                if (oHeaders != null) oHeaders.Clear();
                 if (file != null) file.Close();
                 if (file != null) file.Dispose();
                 file = null;

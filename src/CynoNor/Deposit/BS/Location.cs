@@ -204,8 +204,7 @@ namespace PelbeTix.CynoNor.Deposit.BS
             }
             catch(Exception e)
             {
-                string sError = e.Message;
-                throw new Exception("Une erreur est survenue pendant la lecture du fichier (" + sError + ")", e);
+                throw new Exception("Une erreur est survenue pendant la lecture du fichier (" + e.Message + ")", e);
             }
             finally 
             {
@@ -267,8 +266,6 @@ namespace PelbeTix.CynoNor.Deposit.BS
         /// <param name="sFilePath">Path and name of the csv doc</param>
         public bool loadCsv(string sFilePath)
         {
-            List<string> aParamsList = null;
-            List<string> aParamsValues = null;
             StreamReader oReader = null;
             bool bResult = true;
 
@@ -315,15 +312,10 @@ namespace PelbeTix.CynoNor.Deposit.BS
             }
             catch (IOException e)
             {
-                string sError = e.Message;
                 throw new Exception("Fichier inaccessible, vérifier qu\'il existe et qu\'il n\'est pas ouvert par une autre application !", e);
             }
             finally
             {
-                if (aParamsList != null)
-                    aParamsList.Clear();
-                if (aParamsValues != null)
-                    aParamsValues.Clear();
                 if (oReader != null)
                     oReader.Close();
 
