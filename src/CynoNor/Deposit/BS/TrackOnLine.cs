@@ -372,14 +372,14 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 // use the WebRequest default.
                 loWebService.Timeout = 5000;
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
-            } catch (WebException leException1) {
+            } catch (WebException leException) {
 
                 // An error status, such as 404, comes with its response and is handled below. With
                 // no response, the original WebException is not kept as the inner exception; only
                 // its message is carried into the new one.
-                loResponse = (HttpWebResponse)leException1.Response;
+                loResponse = (HttpWebResponse)leException.Response;
                 if (loResponse == null)
-                    throw new Exception(@"Impossible de se connecter à TrackOnLine : "+ leException1.Message);
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : "+ leException.Message);
         
             }
 
@@ -488,13 +488,13 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 // HttpWebRequest throws on error statuses, so the service's error payload is read
                 // in the catch rather than in the status branches below.
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
-            } catch (WebException leException1) {
+            } catch (WebException leException) {
 
                 // Response is present only when the server replied. A pure connection failure
                 // leaves it null and is reported as such.
-                if (leException1.Response == null)
-                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
-                StreamReader loStreamRead = new StreamReader(leException1.Response.GetResponseStream());
+                if (leException.Response == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException.Message);
+                StreamReader loStreamRead = new StreamReader(leException.Response.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
 
                 ResultPost oResultPost = ResultPost.parseJson(lcData);
@@ -574,13 +574,13 @@ namespace PelbeTix.CynoNor.Deposit.BS {
             HttpWebResponse loResponse = null;
             try {
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
-            } catch (WebException leException1) {
+            } catch (WebException leException) {
 
                 // An error HTTP status comes with its response and is handled below; only a
                 // failure with no response surfaces here as a connection failure.
-                loResponse = (HttpWebResponse)leException1.Response;
+                loResponse = (HttpWebResponse)leException.Response;
                 if (loResponse == null)
-                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException.Message);
 
             }
 
@@ -674,13 +674,13 @@ namespace PelbeTix.CynoNor.Deposit.BS {
                 // Error statuses arrive as a WebException, so the service's error details are read
                 // in the catch.
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
-            } catch (WebException leException1) {
+            } catch (WebException leException) {
 
                 // The error stream exists only if the server replied. Without a response, the
                 // connection failure is reported instead of the service message.
-                if (leException1.Response == null)
-                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
-                StreamReader loStreamRead = new StreamReader(leException1.Response.GetResponseStream());
+                if (leException.Response == null)
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException.Message);
+                StreamReader loStreamRead = new StreamReader(leException.Response.GetResponseStream());
                 String lcData = loStreamRead.ReadToEnd();
 
                 ResultPost oResultPost = ResultPost.parseJson(lcData);
@@ -756,13 +756,13 @@ namespace PelbeTix.CynoNor.Deposit.BS {
             HttpWebResponse loResponse = null;
             try {
                 loResponse = (HttpWebResponse)loWebService.GetResponse();
-            } catch (WebException leException1) {
+            } catch (WebException leException) {
 
                 // Error HTTP statuses come with their response and are handled below; connection
                 // failures end here.
-                loResponse = (HttpWebResponse)leException1.Response;
+                loResponse = (HttpWebResponse)leException.Response;
                 if (loResponse == null)
-                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException1.Message);
+                    throw new Exception(@"Impossible de se connecter à TrackOnLine : " + leException.Message);
 
             }
 
