@@ -261,8 +261,8 @@ namespace PelbeTix.Commons.BO
                             {
                                 bool found = false;
                                 // test toutes les valeurs de l'ennumération
-                                FieldInfo[] operation = oFieldInfo.PropertyType.GetFields();
-                                foreach (FieldInfo enumInfo in operation)
+                                FieldInfo[] aEnumFields = oFieldInfo.PropertyType.GetFields();
+                                foreach (FieldInfo enumInfo in aEnumFields)
                                 {
                                     // on part à chaque tour du tableau à la valeur "value__" qui ne nous intéresse pas
                                     if (enumInfo.Name.Equals("value__"))
